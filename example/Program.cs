@@ -12,8 +12,7 @@ w.Load();
 
 void Step(string title, Action act = null, KeyCode[] keys = null, int[] buttons = null)
 {
-  act?.Invoke();
-  Engine.Frame(0.1f, keys, buttons);
+  Engine.Frame(0.1f, keys, buttons, act);
   Out.WriteLine($"== {title}");
   // Texts are drawn over a black shadow, which is left out.
   foreach (Draw d in Engine.Draws.Where(d => !string.IsNullOrEmpty(d.Text) && d.Color is not { r: 0, g: 0, b: 0 }))

@@ -23,10 +23,11 @@ namespace UnityEngine
     internal static bool ButtonDown(int button) => Buttons.Contains(button);
 
     /// <summary>
-    /// Advances Time by step, presses the given keys and mouse buttons for this frame, calls Update
-    /// on every live behaviour, then OnGUI with a Repaint event.
+    /// Advances Time by step, presses the given keys and mouse buttons for this frame, runs what the
+    /// game does in it (a skill gain, say), calls Update on every live behaviour, then OnGUI with a
+    /// Repaint event.
     /// </summary>
-    public static void Frame(float step = 0.1f, KeyCode[] keys = null, int[] buttons = null)
+    public static void Frame(float step = 0.1f, KeyCode[] keys = null, int[] buttons = null, Action game = null)
     {
       Draws.Clear();
       Played.Clear();
@@ -36,6 +37,7 @@ namespace UnityEngine
       Buttons.UnionWith(buttons ?? []);
       Time.unscaledDeltaTime = step;
       Time.unscaledTime += step;
+      game?.Invoke();
       MonoBehaviour[] live = Object.All.OfType<MonoBehaviour>().Where(b => b.gameObject.activeInHierarchy).ToArray();
       foreach (MonoBehaviour b in live) Call(b, "Update");
       Event.current = new Event { type = EventType.Repaint,
