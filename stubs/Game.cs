@@ -116,9 +116,8 @@ public class ItemDrop : MonoBehaviour
 
     public SharedData m_shared = new();
     public int m_stack = 1;
-    public int m_variant;
 
-    public Sprite GetIcon() => m_shared.m_icons.Length > m_variant ? m_shared.m_icons[m_variant] : null;
+    public Sprite GetIcon() => m_shared.m_icons.FirstOrDefault();
   }
 
   public ItemData m_itemData = new();
