@@ -42,7 +42,6 @@ public class World
   public Menu Menu;
   public PlayerController Controller;
   public Chat Chat;
-  public InventoryGui InventoryGui;
   public StoreGui Store;
   public ValGazettePlugin Plugin;
 
@@ -189,7 +188,7 @@ public class World
     w.Chat = Chat.instance = Add<Chat>("chat");
     Console.instance = Add<Console>("console");
     TextInput.instance = Add<TextInput>("textinput");
-    w.InventoryGui = InventoryGui.instance = Add<InventoryGui>("inventorygui");
+    InventoryGui.instance = Add<InventoryGui>("inventorygui");
     w.Store = StoreGui.instance = Add<StoreGui>("store");
     return w;
   }
