@@ -204,7 +204,8 @@ public partial class ValGazettePlugin
       {
         Row('L', T("Prochain boss : ", "Next boss: ") + call.Value.Item1);
         if (Altars.TryGetValue(call.Value.Item2, out var alt)
-            && ObjectDB.instance.GetItemPrefab(alt.item)?.GetComponent<ItemDrop>() is { } ing)
+            && ObjectDB.instance.m_items.Select(g => g.GetComponent<ItemDrop>())
+                 .FirstOrDefault(i => i && i.m_itemData.m_shared.m_name == alt.item) is { } ing)
         {
           var inv = player.GetInventory();
           int have = inv.CountItems(ing.m_itemData.m_shared.m_name);

@@ -166,10 +166,6 @@ public class ObjectDB : MonoBehaviour
   public List<GameObject> m_items = [];
   public List<Recipe> m_recipes = [];
 
-  /// <summary>The item whose name is name.</summary>
-  public GameObject GetItemPrefab(string name)
-    => m_items.Find(g => g.GetComponent<ItemDrop>() is { } i && i.m_itemData.m_shared.m_name == name);
-
   /// <summary>The recipe that makes that item.</summary>
   public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.Find(r => r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
