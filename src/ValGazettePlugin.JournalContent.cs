@@ -279,7 +279,7 @@ public partial class ValGazettePlugin
                   let best = g.Select(r => (r, miss: MissingFor(player, r))).OrderBy(m => m.miss.Count).First()
                   where best.miss.Count > 0
                   orderby best.miss.Count
-                  select (best.r, best.miss)).Take(3).ToList();
+                  select (best.r, best.miss)).Take(MaxLockedRecipes).ToList();
       Row('S');
       Row('H', T("Recettes", "Recipes"));
       int known5 = all.Count(g => player.IsRecipeKnown(g.Key));
