@@ -147,9 +147,9 @@ public partial class ValGazettePlugin
         if (i == (groups.Count + 1) / 2) Row('C');
         Row('H', groups[i].Item1 == Heightmap.Biome.None ? T("Autres", "Other")
                  : BiomeKnown(player, groups[i].Item1) ? Loc(BiomeSector.GetBiomeName(groups[i].Item1)) : "???");
-        for (int i0 = 0; i0 < groups[i].Item2.Count; i0 += IconsPerRow)
+        for (int start = 0; start < groups[i].Item2.Count; start += IconsPerRow)
         {
-          _iconRows.Add(groups[i].Item2.Skip(i0).Take(IconsPerRow)
+          _iconRows.Add(groups[i].Item2.Skip(start).Take(IconsPerRow)
             .Select(t => (t.Item2, t.Item3, gotSet.Contains(t.Item1))).ToArray());
           // The row stores the index of the icon array it has just added.
           Row('R', "", _iconRows.Count - 1);
@@ -197,13 +197,13 @@ public partial class ValGazettePlugin
       // Next main boss not yet defeated, and what its summoning needs.
       Row('H', T("Prochaine étape", "Next step"));
       // Made nullable so that "all defeated" can be told apart from a default tuple.
-      var call = _bosses.Where(b => MainRank(b.Item2) < 99).Cast<(string, string, Sprite)?>()
+      var nextBoss = _bosses.Where(b => MainRank(b.Item2) < 99).Cast<(string, string, Sprite)?>()
         .FirstOrDefault(b => !ZoneSystem.instance.GetGlobalKey(b.Value.Item2));
-      if (call == null) Row('L', T("Tous les boss sont vaincus.", "All bosses are defeated."));
+      if (nextBoss == null) Row('L', T("Tous les boss sont vaincus.", "All bosses are defeated."));
       else
       {
-        Row('L', T("Prochain boss : ", "Next boss: ") + call.Value.Item1);
-        if (Altars.TryGetValue(call.Value.Item2, out var alt)
+        Row('L', T("Prochain boss : ", "Next boss: ") + nextBoss.Value.Item1);
+        if (Altars.TryGetValue(nextBoss.Value.Item2, out var alt)
             && ObjectDB.instance.m_items.Select(g => g.GetComponent<ItemDrop>())
                  .FirstOrDefault(i => i && i.m_itemData.m_shared.m_name == alt.item) is { } ing)
         {
@@ -239,33 +239,33 @@ public partial class ValGazettePlugin
       int found = biomes.Count(b => BiomeKnown(player, b));
       Row('B', T($"Biomes découverts : {found} / {biomes.Count}", $"Biomes discovered: {found} / {biomes.Count}"),
                (float)found / biomes.Count);
-      for (int i0 = 0; i0 < biomes.Count; i0 += 3)
-        Row('W', string.Join("\t", biomes.Skip(i0).Take(3)
+      for (int start = 0; start < biomes.Count; start += 3)
+        Row('W', string.Join("\t", biomes.Skip(start).Take(3)
           .Select(b => BiomeKnown(player, b) ? Loc(BiomeSector.GetBiomeName(b)) : "???")));
       // Share of explored map pixels within the circle of squared radius r2.
       Minimap map = Minimap.instance;
       int sz = map.m_textureSize;
       // The radius is 10,000 world units, squared.
       float r2 = 1e8f;
-      int px = 0, out2 = 0;
+      int inside = 0, explored = 0;
       // Scans the whole minimap texture on every refresh, that is once a second while page 1 is
       // open.
       for (int y = 0; y < sz; y++) for (int x = 0; x < sz; x++)
           {
             float dx = (x - sz / 2) * map.m_pixelSize, dy = (y - sz / 2) * map.m_pixelSize;
             if (dx * dx + dy * dy > r2) continue;
-            px++;
-            if (map.m_explored[y * sz + x]) out2++;
+            inside++;
+            if (map.m_explored[y * sz + x]) explored++;
           }
       // Gives zero when no pixel is inside the circle, instead of dividing by zero.
-      float pct = px == 0 ? 0f : 100f * out2 / px;
+      float pct = inside == 0 ? 0f : 100f * explored / inside;
       Row('B', T("Carte explorée : " + Fr(pct, "0.00") + " %", "Map explored: " + Fr(pct, "0.00") + "%"), pct / 100f);
 
       // Collected trophies.
       int trophies = ObjectDB.instance.m_items.Count(g =>
         g.GetComponent<ItemDrop>() is { } i && i.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy);
-      int have4 = player.GetTrophies().Count;
-      Row('B', T($"Trophées : {have4} / {trophies}", $"Trophies: {have4} / {trophies}"), trophies == 0 ? 0f : have4 / (float)trophies);
+      int owned = player.GetTrophies().Count;
+      Row('B', T($"Trophées : {owned} / {trophies}", $"Trophies: {owned} / {trophies}"), trophies == 0 ? 0f : owned / (float)trophies);
 
       // Recipes: the locked ones closest to being unlocked, fewest missing resources first.
       var all = ObjectDB.instance.m_recipes
@@ -274,7 +274,7 @@ public partial class ValGazettePlugin
         .GroupBy(r => r.m_item.m_itemData.m_shared.m_name).ToList();
       // Only the three recipes closest to being unlocked are kept; fully known material sets are
       // not counted as missing.
-      var rows = (from g in all
+      var closest = (from g in all
                   where !player.IsRecipeKnown(g.Key)
                   let best = g.Select(r => (r, miss: MissingFor(player, r))).OrderBy(m => m.miss.Count).First()
                   where best.miss.Count > 0
@@ -282,10 +282,10 @@ public partial class ValGazettePlugin
                   select (best.r, best.miss)).Take(MaxLockedRecipes).ToList();
       Row('S');
       Row('H', T("Recettes", "Recipes"));
-      int known5 = all.Count(g => player.IsRecipeKnown(g.Key));
-      Row('B', T($"Connues : {known5} / {all.Count}", $"Known: {known5} / {all.Count}"),
-               all.Count == 0 ? 0f : known5 / (float)all.Count);
-      foreach ((Recipe r, List<string> miss) in rows)
+      int known = all.Count(g => player.IsRecipeKnown(g.Key));
+      Row('B', T($"Connues : {known} / {all.Count}", $"Known: {known} / {all.Count}"),
+               all.Count == 0 ? 0f : known / (float)all.Count);
+      foreach ((Recipe r, List<string> miss) in closest)
         Row('G', Loc(r.m_item.m_itemData.m_shared.m_name) + " — " + T("manque", "missing") + " : "
                  + Loc(miss[0]) + (miss.Count > 1 ? $" +{miss.Count - 1}" : ""));
 
@@ -300,18 +300,18 @@ public partial class ValGazettePlugin
       list.RemoveAll(k => k.m_level < 1 && k.m_accumulator <= 0f);
       list.Sort((a, b) => b.m_level.CompareTo(a.m_level));
       // Loss at death: the whole level when the world resets skills, otherwise the game's death factor.
-      bool normal = ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathSkillsReset);
-      float factor = normal ? 1f : sk.m_DeathLowerFactor * Game.m_skillReductionRate;
+      bool fullReset = ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathSkillsReset);
+      float factor = fullReset ? 1f : sk.m_DeathLowerFactor * Game.m_skillReductionRate;
       foreach (Skills.Skill k in list)
       {
-        int integer = (int)k.m_level;
+        int level = (int)k.m_level;
         float loss = k.m_level * factor;
         string lossText = Fr(loss, "0.0");
-        string tag = !normal && !player.HardDeath() ? T("(protégé)", "(protected)")
+        string tag = !fullReset && !player.HardDeath() ? T("(protégé)", "(protected)")
                    : Mathf.Round(loss * 10) == 0 ? "" : "(−" + lossText + ")";
-        Row('K', $"{SkillName(k.m_info.m_skill)} {integer}\t"
-                 + (integer < 100 ? T("palier ", "tier ") + ((integer / 10 + 1) * 10) : "max") + "\t" + tag,
-             integer >= 100 ? 1f : (integer % 10 + k.GetLevelPercentage()) / 10f, k.m_info.m_icon);
+        Row('K', $"{SkillName(k.m_info.m_skill)} {level}\t"
+                 + (level < 100 ? T("palier ", "tier ") + ((level / 10 + 1) * 10) : "max") + "\t" + tag,
+             level >= 100 ? 1f : (level % 10 + k.GetLevelPercentage()) / 10f, k.m_info.m_icon);
         string eff = Effect(sk, k.m_info.m_skill, player);
         if (eff != null) Row('E', "– " + eff);
       }
