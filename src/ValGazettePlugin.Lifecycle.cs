@@ -63,9 +63,9 @@ public partial class ValGazettePlugin
       {
         // The preview bar lives three seconds past the last settings change and is reused while it
         // lasts.
-        Popup s = Popups.Find(p => p.Type == SkillType.None);
-        if (s == null) Popups.Add(s = new Popup { Type = SkillType.None, Text = T("Aperçu 10 - 60 %", "Preview 10 - 60 %"), Pct = 0.6f, Disp = 0.6f });
-        s.Expire = Time.unscaledTime + 3f;
+        Popup preview = Popups.Find(p => p.Type == SkillType.None);
+        if (preview == null) Popups.Add(preview = new Popup { Type = SkillType.None, Text = T("Aperçu 10 - 60 %", "Preview 10 - 60 %"), Pct = 0.6f, Disp = 0.6f });
+        preview.Expire = Time.unscaledTime + 3f;
       };
       _popupX.SettingChanged += refreshPreview;
       _popupY.SettingChanged += refreshPreview;
