@@ -41,8 +41,7 @@ public partial class ValGazettePlugin
       float step = 1f, stagger = 0f;
       if (_barPos.Value == BarPos.SousMinimap)
       {
-        Rect? m = MapRect();
-        if (m is Rect r) { left = r.x; bw = r.width; y = r.yMax + 4f * s; }
+        if (MapRect() is Rect r) { left = r.x; bw = r.width; y = r.yMax + 4f * s; }
       }
       if (_barPos.Value == BarPos.BasCentre)
       {
@@ -71,8 +70,7 @@ public partial class ValGazettePlugin
         float oy = p.Y + (1f - p.Alpha) * 12f * s;    // small drop while fading
         // An active bar has already moved left on; a fading bar is drawn at the next slot's left.
         float ox = left - (active ? stagger : 0f);
-        Rect label = new(ox, oy, bw, lineH);
-        DrawText(label, p.Text, _style, TextAnchor.UpperCenter, p.Alpha, p.Milestone ? Gold : null);
+        DrawText(new Rect(ox, oy, bw, lineH), p.Text, _style, TextAnchor.UpperCenter, p.Alpha, p.Milestone ? Gold : null);
         DrawBar(new Rect(ox, oy + lineH, bw, bh), p.Disp, p.Milestone ? Gold : new Color(0.5f, 0.8f, 0.3f), p.Alpha, s);
       }
       }

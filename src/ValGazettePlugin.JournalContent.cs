@@ -169,7 +169,7 @@ public partial class ValGazettePlugin
           label: Loc(i.m_itemData.m_shared.m_name),
           biome: TrophyBiomes.FirstOrDefault(t => t.Item2.Split(' ').Contains(i.name)).Item1)).ToList();
       return BiomeOrder.Append(Heightmap.Biome.None).Select(b =>
-        (b, (List<(string, Sprite, string)>)items.Where(t => t.biome == b)
+        (b, items.Where(t => t.biome == b)
           .Select(t => (t.name, t.icon, t.label)).ToList())).ToList();
     }
 
@@ -306,9 +306,8 @@ public partial class ValGazettePlugin
       {
         int level = (int)k.m_level;
         float loss = k.m_level * factor;
-        string lossText = Fr(loss, "0.0");
         string tag = !fullReset && !player.HardDeath() ? T("(protégé)", "(protected)")
-                   : Mathf.Round(loss * 10) == 0 ? "" : "(−" + lossText + ")";
+                   : Mathf.Round(loss * 10) == 0 ? "" : "(−" + Fr(loss, "0.0") + ")";
         Row('K', $"{SkillName(k.m_info.m_skill)} {level}\t"
                  + (level < 100 ? T("palier ", "tier ") + ((level / 10 + 1) * 10) : "max") + "\t" + tag,
              level >= 100 ? 1f : (level % 10 + k.GetLevelPercentage()) / 10f, k.m_info.m_icon);
