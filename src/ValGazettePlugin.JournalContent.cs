@@ -275,11 +275,11 @@ public partial class ValGazettePlugin
       // Only the three recipes closest to being unlocked are kept; fully known material sets are
       // not counted as missing.
       var closest = (from g in all
-                  where !player.IsRecipeKnown(g.Key)
-                  let best = g.Select(r => (r, miss: MissingFor(player, r))).OrderBy(m => m.miss.Count).First()
-                  where best.miss.Count > 0
-                  orderby best.miss.Count
-                  select (best.r, best.miss)).Take(MaxLockedRecipes).ToList();
+                     where !player.IsRecipeKnown(g.Key)
+                     let best = g.Select(r => (r, miss: MissingFor(player, r))).OrderBy(m => m.miss.Count).First()
+                     where best.miss.Count > 0
+                     orderby best.miss.Count
+                     select (best.r, best.miss)).Take(MaxLockedRecipes).ToList();
       Row('S');
       Row('H', T("Recettes", "Recipes"));
       int known = all.Count(g => player.IsRecipeKnown(g.Key));
